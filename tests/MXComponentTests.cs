@@ -30,7 +30,6 @@ namespace AuroraMXComponent.Tests
             ActUtlType64Class.OpenCodes.Enqueue(0x0180840B);
             Assert.True(plc.OpenToPLC());
 
-            ActUtlType64Class.OpenCodes.Clear();
             plc = new MXComponent();
             ActUtlType64Class.OpenCodes.Enqueue(0x01808001);
             ActUtlType64Class.OpenCodes.Enqueue(0);

@@ -69,7 +69,7 @@ namespace ActUtlType64Lib
             int ret = Check(szDevice, out string device, out int number);
             if (ret == 0)
             {
-                _memory[device + number] = Step(device) == 1 ? sData : (short)(sData != 0 ? 1 : 0);
+                _memory[device + number] = IsBitDevice(device) ? (short)(sData != 0 ? 1 : 0) : sData;
             }
 
             return ret;
@@ -83,14 +83,19 @@ namespace ActUtlType64Lib
             return !_isOpen ? 1 : match.Success ? 0 : 2;
         }
 
+        private static bool IsBitDevice(string device)
+        {
+            return device == "M";
+        }
+
         private static int Step(string device)
         {
-            return device == "M" ? 16 : 1;
+            return IsBitDevice(device) ? 16 : 1;
         }
 
         private short GetWord(string device, int number)
         {
-            if (Step(device) == 1)
+            if (!IsBitDevice(device))
             {
                 return _memory.GetValueOrDefault(device + number);
             }
@@ -106,7 +111,7 @@ namespace ActUtlType64Lib
 
         private void SetWord(string device, int number, short value)
         {
-            if (Step(device) == 1)
+            if (!IsBitDevice(device))
             {
                 _memory[device + number] = value;
                 return;
