@@ -118,20 +118,20 @@ namespace AuroraMXComponent
                     int shiftOffset = label % 16;
 
                     string byLabel = $"M{label16}";
-                    // The temporary buffer is the same length as readData, so readByteSize must
-                    // not exceed what it can hold.
-                    short[] rData = new short[readData.Count()];
-                    ret = _actUtlType.ReadDeviceBlock2(byLabel, readByteSize, out rData[offset]);
+                    // The temporary buffer is one word longer than readData, so readByteSize must
+                    // not exceed readData's length. With a nonzero shift the requested relays reach
+                    // into one more word, which is read as well.
+                    short[] rData = new short[readData.Count() + 1];
+                    ret = _actUtlType.ReadDeviceBlock2(byLabel, readByteSize + (shiftOffset == 0 ? 0 : 1), out rData[offset]);
 
                     for (int i = 0; i < readData.Count(); i++)
                     {
                         // Masking to 0xFFFF stops sign extension, so the right shift brings in
                         // zeros rather than copies of bit 15.
                         int data = rData[i] & 0xFFFF;
-                        if (i == (readData.Count() - 1))
+                        if (shiftOffset == 0)
                         {
-                            // The last word has no next word to borrow from, so its top
-                            // shiftOffset bits stay zero.
+                            // An aligned label has nothing to borrow, so each word is copied as read.
                             readData[i] = (short)(data >> shiftOffset);
                         }
                         else
@@ -171,7 +171,15 @@ namespace AuroraMXComponent
                     int shiftOffset = label % 16;
 
                     string byLabel = $"M{label16}";
-                    short[] rData = new short[writeData.Count()];
+                    short[] rData = new short[writeData.Count() + 1];
+                    // With a nonzero shift the aligned words are read first, so that the relays
+                    // from M{label16} up to the requested start and those past its end keep
+                    // their values.
+                    int mask = (1 << shiftOffset) - 1;
+                    if (shiftOffset != 0 &&
+                        !_actUtlType.ReadDeviceBlock2(byLabel, writeSize + 1, out rData[offset]).Equals(_success))
+                        return false;
+
                     for (int i = 0; i < writeData.Count(); i++)
                     {
                         // Writing goes the other way: each word moves up by shiftOffset, and the
@@ -179,10 +187,8 @@ namespace AuroraMXComponent
                         int data = (writeData[i] << shiftOffset) & 0xFFFF;
                         if (i == 0)
                         {
-                            // The first word's low shiftOffset bits are written as zero, so with a
-                            // nonzero shift the devices from M{label16} up to the requested start
-                            // are cleared.
-                            rData[i] = (short)data;
+                            // The first word keeps the low shiftOffset bits that were read.
+                            rData[i] = (short)((rData[i] & mask) | data);
                         }
                         else
                         {
@@ -194,7 +200,10 @@ namespace AuroraMXComponent
                         }
                     }
 
-                    ret = _actUtlType.WriteDeviceBlock2(byLabel, writeSize, ref rData[offset]);
+                    // The bits pushed out of the last word go into the low bits of the word after it.
+                    int last = writeData.Count();
+                    rData[last] = (short)((rData[last] & ~mask) | ((writeData[last - 1] & 0xFFFF) >> (16 - shiftOffset)));
+                    ret = _actUtlType.WriteDeviceBlock2(byLabel, writeSize + (shiftOffset == 0 ? 0 : 1), ref rData[offset]);
                 }
                 else
                 {

@@ -61,6 +61,18 @@ namespace AuroraMXComponent.Tests
             Assert.Equal(new short[] { 0x123C, 0x0ABC }, read);
             Assert.True(plc.ReceiveFromPLC("M32", 2, ref read));
             Assert.Equal(new short[] { unchecked((short)0x91E0), 0x55E0 }, read);
+
+            // M99 reads M99..M114 out of two aligned words; the write keeps M97 and M115.
+            short[] one = { 0 };
+            Assert.True(plc.SetDevice2("M97", 1));
+            Assert.True(plc.SetDevice2("M114", 1));
+            Assert.True(plc.SetDevice2("M115", 1));
+            Assert.True(plc.ReceiveFromPLC("M99", 1, ref one));
+            Assert.Equal(unchecked((short)0x8000), one[0]);
+            one[0] = -1;
+            Assert.True(plc.SendToPLC("M99", 1, ref one));
+            Assert.True(plc.ReceiveFromPLC("M96", 2, ref read));
+            Assert.Equal(new short[] { unchecked((short)0xFFFA), 0x000F }, read);
         }
 
         [Fact]
