@@ -129,20 +129,14 @@ namespace AuroraMXComponent
                         // Masking to 0xFFFF stops sign extension, so the right shift brings in
                         // zeros rather than copies of bit 15.
                         int data = rData[i] & 0xFFFF;
-                        if (shiftOffset == 0)
-                        {
-                            // An aligned label has nothing to borrow, so each word is copied as read.
-                            readData[i] = (short)(data >> shiftOffset);
-                        }
-                        else
-                        {
-                            int nextData = rData[i + 1] & 0xFFFF;
-                            // Each output word takes the upper (16 - shiftOffset) bits of its own
-                            // word plus the low shiftOffset bits of the next word. With shift 3,
-                            // bits 3..15 of rData[i] and bits 0..2 of rData[i+1] make readData[i].
-                            int sum = ((nextData & ((1 << shiftOffset) - 1)) << (16 - shiftOffset)) | (data >> shiftOffset);
-                            readData[i] = (short)(sum & 0xFFFF);
-                        }
+                        int nextData = rData[i + 1] & 0xFFFF;
+                        // Each output word takes the upper (16 - shiftOffset) bits of its own
+                        // word plus the low shiftOffset bits of the next word. With shift 3,
+                        // bits 3..15 of rData[i] and bits 0..2 of rData[i+1] make readData[i].
+                        // When shiftOffset is 0 nothing is borrowed, so an aligned label copies
+                        // the words unchanged.
+                        int sum = ((nextData & ((1 << shiftOffset) - 1)) << (16 - shiftOffset)) | (data >> shiftOffset);
+                        readData[i] = (short)(sum & 0xFFFF);
                     }
                 }
                 else
